@@ -348,17 +348,11 @@ namespace BellaVan {
 		
 		void OnBellaVanVRPlayerPlayerUnloaded() {
 			Unload();
-			if (OnUnloaded != null) {
-				OnUnloaded();
-			}
 		}
 		
 		void OnBellaVanVRPlayerError(int errorCode, string errorMessage) {
 			ChangeAdStatus(AdState.Failed);
 			Unload();
-			if (OnUnloaded != null) {
-				OnUnloaded();
-			}
 		}
 
 		public bool IsLoading() {
