@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace BellaVan {
+	// Hosts coroutines for classes that are not MonoBehaviours.
+	public class EmptyScript : MonoBehaviour {
+	}
+}
