@@ -25,6 +25,7 @@ namespace BellaVan {
 
         private int skipTimeToPlay;
         private AdEndCard endCardToPlay;
+        private EmptyScript downloadHost;
         
         public bool CardboardEnabled;
         
@@ -152,6 +153,14 @@ namespace BellaVan {
 			if (bellavanVRPlayerController != null) {
 				bellavanVRPlayerController.ReleaseCameraTexture();
 				bellavanVRPlayerController = null;
+				// Late answers of this ad's loads and download must not act on a later load.
+				bellavanAdNetworkInternal.OnLoaded -= OnBellavanAdNetworkInternalOnAdLoaded;
+				bellavanAdNetworkInternal.OnError -= OnBellavanAdNetworkInternalOnError;
+				bellavanVRPlayerInternal.OnLoaded -= OnBellaVanVRPlayerLoaded;
+				bellavanVRPlayerInternal.OnError -= OnBellaVanVRPlayerError;
+				if (downloadHost != null) {
+					GameObject.Destroy(downloadHost.gameObject);
+				}
 			}
 			destroyPrefab();
 			if (OnUnloaded != null) {
@@ -311,6 +320,7 @@ namespace BellaVan {
         
         void DownloadAdVideo(string videoUrl) {
             EmptyScript emptyScript = new GameObject().AddComponent<EmptyScript>();
+            downloadHost = emptyScript;
             emptyScript.StartCoroutine(AdDownloader.StartDownload(videoUrl, delegate(string error, string fileUrl, string filePath) {
                 Logger.DebugLog("DownloadAdVideo", "AdDownloader Returned");
                 if (!string.IsNullOrEmpty(error)) {
