@@ -50,6 +50,9 @@ namespace BellaVan {
                 Unload();
             }
             ChangeAdStatus(AdState.Loading);
+            // Nothing of an earlier ad plays or is tracked before this one resolves its own.
+            videoURLToPlay = null;
+            trackImpressionSourceStr = "";
             
             bellavanAdNetworkInternal = new VRAdInternal();
             bellavanAdNetworkInternal.OnLoaded += OnBellavanAdNetworkInternalOnAdLoaded;
